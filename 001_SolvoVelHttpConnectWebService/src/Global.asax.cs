@@ -1,0 +1,45 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.Services;
+
+namespace SolvoVel.HttpConnect.WebService {
+  public class Global : System.Web.HttpApplication {
+
+    public Global() {
+      InitializeComponent();
+    }	
+		
+    protected void Application_Start(Object sender, EventArgs e) {
+    }
+
+    protected void Session_Start(Object sender, EventArgs e) {
+    }
+
+    protected void Application_BeginRequest(Object sender, EventArgs e) {
+    }
+
+    protected void Application_EndRequest(Object sender, EventArgs e) {
+    }
+
+    protected void Application_AuthenticateRequest(Object sender, EventArgs e) {
+    }
+
+    protected void Application_Error(Object sender, EventArgs e) {
+    }
+
+    protected void Session_End(Object sender, EventArgs e) {
+    }
+
+    protected void Application_End(Object sender, EventArgs e) {
+    }
+
+    #region Web Designer generated code
+    
+    private void InitializeComponent() {    
+    }
+		
+    #endregion
+  }
+}
