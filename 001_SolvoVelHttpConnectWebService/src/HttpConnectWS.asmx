@@ -1,0 +1,1 @@
+<%@ WebService Language="c#" Codebehind="HttpConnectWS.asmx.cs" Class="SolvoVel.HttpConnect.WebService.HttpConnectWS" %>
