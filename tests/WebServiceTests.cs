@@ -32,6 +32,7 @@ namespace SolvoVel.Tests {
           Thread.Sleep(500);
         }
       }
+      Dispose();
       throw new Exception("web service did not start at " + sUrl);
     }
 
