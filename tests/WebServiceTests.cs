@@ -24,6 +24,7 @@ namespace SolvoVel.Tests {
       psi.UseShellExecute = false;
       psi.EnvironmentVariables["PORT"] = "18480";
       host = Process.Start(psi);
+      WebRequest.DefaultWebProxy = null;  // loopback calls go straight to the host
       for (int i = 0; i < 120; ++i) {
         try {
           new WebClient().DownloadString(sUrl);
@@ -46,7 +47,6 @@ namespace SolvoVel.Tests {
     // a SOAP 1.1 call; gives the text of the first sTag element of the answer
     static string Call(string sMethod, string sArgs, string sTag = null) {
       WebClient wc = new WebClient();
-      wc.Proxy = null;
       wc.Headers["Content-Type"] = "text/xml; charset=utf-8";
       wc.Headers["SOAPAction"] = "\"http://tempuri.org/" + sMethod + "\"";
       string sAnswer = wc.UploadString(HostFixture.sUrl,
