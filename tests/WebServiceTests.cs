@@ -77,7 +77,7 @@ namespace SolvoVel.Tests {
     }
 
     [Fact]
-    public void VerifyPasswordAcceptsTimestampEncryptedWithKeyFromHCServerXml() {
+    public void VerifyPasswordAcceptsCurrentTimestampEncryptedWithKeyFromHCServerXml() {
       DataSet ds = new DataSet();
       ds.ReadXml(Path.Combine(HostFixture.sWebServiceDir, "HCServer.xml"), XmlReadMode.ReadSchema);
       byte[] bKey = Encoding.UTF8.GetBytes((ds.Tables[0].Rows[0]["cPwd"] + "33333333").Substring(0, 8));
@@ -86,6 +86,10 @@ namespace SolvoVel.Tests {
 
       Assert.Equal("true", Call("VerifyPassword", "<bMsg>" + Convert.ToBase64String(bMsg) + "</bMsg>"));
       Assert.Equal("false", Call("VerifyPassword", "<bMsg>" + Convert.ToBase64String(bPlain) + "</bMsg>"));
+
+      byte[] bOld = Encoding.ASCII.GetBytes(DateTime.Now.AddHours(-1).ToString("s"));
+      bMsg = new DESCryptoServiceProvider().CreateEncryptor(bKey, bKey).TransformFinalBlock(bOld, 0, bOld.Length);
+      Assert.Equal("false", Call("VerifyPassword", "<bMsg>" + Convert.ToBase64String(bMsg) + "</bMsg>"));
     }
 
     [Fact]

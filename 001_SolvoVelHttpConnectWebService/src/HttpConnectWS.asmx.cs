@@ -290,6 +290,9 @@ namespace SolvoVel.HttpConnect.WebService {
 
             //check timestamp or fail
             DateTime dt = DateTime.Parse(s_bResult);
+            if ( Math.Abs( (DateTime.Now - dt).TotalMinutes ) > 5 ) {
+              bAuthenticated = false;
+            }
           } catch ( Exception e) {
             bAuthenticated = false;
           }
