@@ -213,8 +213,10 @@ namespace SolvoVel.HttpConnect.WebService {
             return( ErrorCode.E_nolicense.ToString() );
           }
           sSite += '/' + rand.ToString();
-          if ( alAuthenticated.BinarySearch(sSite) < 0 ) {
-            return( ErrorCode.E_notoken.ToString() );
+          lock( alAuthenticated ) {
+            if ( alAuthenticated.BinarySearch(sSite) < 0 ) {
+              return( ErrorCode.E_notoken.ToString() );
+            }
           }
           return( ErrorCode.E_none.ToString() );
         }
@@ -242,16 +244,18 @@ namespace SolvoVel.HttpConnect.WebService {
           RSACryptoServiceProvider rsa = new RSACryptoServiceProvider( cspParams);
           rsa.FromXmlString( xmlPUBLIC_KEY);
 
-          if ( rsa.VerifyData(
-            System.Text.Encoding.UTF8.GetBytes(sPasscode), "SHA1", sSignature) 
-            && alAuthenticated.BinarySearch(sPasscode) < 0 ) {
-              // successful login
-              alAuthenticated.Add(sPasscode);
-              // delete old entries
-              while (alAuthenticated.Count > 100) {
-                alAuthenticated.RemoveAt(0);
-              }
-              alAuthenticated.Sort();
+          lock( alAuthenticated ) {
+            if ( rsa.VerifyData(
+              System.Text.Encoding.UTF8.GetBytes(sPasscode), "SHA1", sSignature) 
+              && alAuthenticated.BinarySearch(sPasscode) < 0 ) {
+                // successful login
+                alAuthenticated.Add(sPasscode);
+                // delete old entries
+                while (alAuthenticated.Count > 100) {
+                  alAuthenticated.RemoveAt(0);
+                }
+                alAuthenticated.Sort();
+            }
           }
           return ( ErrorCode.E_none.ToString() );
         }
