@@ -117,7 +117,7 @@ namespace SolvoVel.HttpConnect.WebService {
           try {
             n = networkStream.Read(bInData, 0, ReceiveBufferSize);
           } catch( System.IO.IOException e ) {
-            break;
+            return ( e.ToString() );
           }
 
           if (n == 0) {
