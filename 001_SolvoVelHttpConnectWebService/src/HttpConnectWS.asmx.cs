@@ -278,7 +278,7 @@ namespace SolvoVel.HttpConnect.WebService {
               bKey[i] = bPwd[i];
             }
             for ( ; i<8; ++i) {
-              bKey[i] = 51;  // (int)'3';
+              bKey[i] = (byte)'3';
             }
            
             DESCryptoServiceProvider descsp = new DESCryptoServiceProvider();
