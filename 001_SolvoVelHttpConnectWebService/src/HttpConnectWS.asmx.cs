@@ -337,7 +337,7 @@ namespace SolvoVel.HttpConnect.WebService {
         }
 
         // check port for valid range
-        if ( (nPort <= 0) || (nPort > 65535)) {
+        if ( (nPort <= 0) || (nPort > IPEndPoint.MaxPort)) {
           dataOut.sDebug = ErrorCode.E_badport.ToString();
           return ( dataOut);
         }
