@@ -290,10 +290,10 @@ namespace SolvoVel.HttpConnect.WebService {
             Byte[] bResult = new Byte[128];
 
             int nCount = cryptoDecrypt.Read( bResult, 0, 128);
-            string s_bResult = Encoding.ASCII.GetString( bResult, 0, nCount );
+            string sResult = Encoding.ASCII.GetString( bResult, 0, nCount );
 
             //check timestamp or fail
-            DateTime dt = DateTime.Parse(s_bResult);
+            DateTime dt = DateTime.Parse(sResult);
             if ( Math.Abs( (DateTime.Now - dt).TotalMinutes ) > 5 ) {
               bAuthenticated = false;
             }
